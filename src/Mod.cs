@@ -28,6 +28,8 @@ using Il2CppScheduleOne.UI.Phone.Messages;
 using UnityEngine;
 using UnityEngine.Events;
 
+[assembly: MelonInfo(typeof(DealersRetaliate.Mod), "Dealers Retaliate", "1.0.0", "Dealers Retaliate authors")]
+
 namespace DealersRetaliate
 {
     public sealed partial class Mod : MelonMod
@@ -320,6 +322,9 @@ namespace DealersRetaliate
             return null;
         }
 
+        // Folds an id or display name to lower-case letters and digits, e.g. "Gold Bar" to "goldbar".
+        private static string Normalize(string text) => new(text.Where(char.IsLetterOrDigit).Select(char.ToLowerInvariant).ToArray());
+
         private void DeliverPending()
         {
             var reward = state.Pending;
@@ -518,7 +523,7 @@ namespace DealersRetaliate
         private void UpdateLootObjectives()
         {
             if (state is null || Time.realtimeSinceStartup < nextObjectiveRetry) return;
-            try { lootObjectives.Sync(state, quiet: false); }
+            try { lootObjectives.Sync(state); }
             catch (Exception error)
             {
                 // Objective errors retry every 5 seconds, and the same message is logged only once
