@@ -16,8 +16,6 @@ namespace Il2CppInterop.Runtime.InteropTypes.Arrays
 {
     public sealed class Il2CppReferenceArray<T>(T[] items) : IEnumerable<T> where T : Il2CppObjectBase
     {
-        public int Length => items.Length;
-        public T this[int index] => items[index];
         public IEnumerator<T> GetEnumerator() => ((IEnumerable<T>)items).GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => items.GetEnumerator();
     }

@@ -208,7 +208,7 @@ namespace Il2CppScheduleOne.UI.Phone.Messages
         public static void Show(MSGConversation conversation, Message message)
         {
             var from = message.sender == Message.ESenderType.Player ? "You" : conversation.Contact.FullName;
-            Console.WriteLine($"  [Phone] {from}: {message.text.Replace("\n", "\n    ")}");
+            Console.WriteLine($"  [Phone] {from}: {message.text.Replace("\n\n", "\n\n    ")}");
         }
     }
 }
