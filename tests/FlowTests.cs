@@ -21,11 +21,6 @@ namespace DealersRetaliate.Tests;
 /// <summary>The branches and error paths of the jobs, through the mod as the example runs it.</summary>
 public class FlowTests
 {
-    private static PendingReward Win(string dealer) => new()
-    {
-        DealerId = dealer, Success = true, Cash = 600, ProductId = "shroom", ProductUnits = 5, PackagingId = "baggie", ValuableId = "silverwatch",
-    };
-
     private static string DropHolding() => Assert.Single(DeadDrop.DeadDrops, d => d.Storage.ItemCount > 0).DeadDropName;
 
     [Fact]
@@ -33,7 +28,7 @@ public class FlowTests
     {
         foreach (var state in new[] { new SaveState { Version = 2, Seed = "s" }, new SaveState { Seed = " " } })
         {
-            state.Pending = Win("benji_coleman");
+            state.Pending = Session.Win("benji_coleman");
             using var session = new Session(state);
             session.Frame();
             session.Frame(60);
@@ -130,7 +125,7 @@ public class FlowTests
             Session.Drop("Laundromat Back Door").Storage.IsOpened = true;
             Session.Drop("Canal Bridge Arch").Storage.SetStoredInstance(null, 5, Registry.GetItem("goldbar").GetDefaultInstance());
         }
-        using (var session = new Session(Session.Pending(Win("wei_long"))))
+        using (var session = new Session(Session.Pending(Session.Win("wei_long"))))
         {
             Block();
             Session.Dealer("wei_long").IsConscious = false;
@@ -141,7 +136,7 @@ public class FlowTests
             Assert.Equal(3, Session.Drop("Chapel Bins").Storage.ItemCount);
             Assert.EndsWith("Chapel Bins.", Session.LastText("wei_long"));
         }
-        using (var session = new Session(Session.Pending(Win("wei_long"))))
+        using (var session = new Session(Session.Pending(Session.Win("wei_long"))))
         {
             Block();
             Session.Drop("Chapel Bins").Storage.ItemSlots[4].IsLocked = true;
@@ -170,7 +165,7 @@ public class FlowTests
             prefix: new HarmonyMethod(typeof(FlowTests), nameof(DropTheItem)));
         try
         {
-            using var session = new Session(Session.Pending(Win("leo_rivers")));
+            using var session = new Session(Session.Pending(Session.Win("leo_rivers")));
             session.Frame();
             Assert.Contains("Dead-drop insertion was not confirmed. Event consumed to prevent a duplicate payout.", session.Log);
             Assert.Null(Session.LastText("leo_rivers"));
@@ -185,7 +180,7 @@ public class FlowTests
     [Fact]
     public void The_state_is_not_written_under_a_save_error_and_a_failed_write_stops_the_mod()
     {
-        using var session = new Session(Session.Pending(Win("brad_crosby")));
+        using var session = new Session(Session.Pending(Session.Win("brad_crosby")));
         session.Frame();
         SaveManager.SaveError = true;
         SaveManager.Instance.Save();

@@ -21,12 +21,6 @@ namespace DealersRetaliate.Tests;
 /// <summary>One test for each job of shared/jobs.md, through the mod as the example runs it.</summary>
 public class JobTests
 {
-    private static PendingReward Win(string dealer = "benji_coleman") => new()
-    {
-        DealerId = dealer, Success = true, Cash = 700, ProductId = "meth", ProductUnits = 6,
-        ProductQuality = 3, PackagingId = "baggie", ValuableId = "goldwatch", MessageVariant = 2,
-    };
-
     [Fact]
     public void Job1_loader_creates_the_registered_mod_which_logs_its_start_and_patches_the_row_guard()
     {
@@ -99,7 +93,7 @@ public class JobTests
     [Fact]
     public void Job5_a_pending_reward_lands_item_by_item_in_the_nearest_drop_and_the_dealer_names_it()
     {
-        using var session = new Session(Session.Pending(Win()), day: 4, time: 1200);
+        using var session = new Session(Session.Pending(Session.Win()), day: 4, time: 1200);
         session.Frame();
         var slots = Session.Drop("Laundromat Back Door").Storage.ItemSlots;
         Assert.Equal(700f, Assert.IsType<CashInstance>(slots[0].ItemInstance).Balance);
@@ -139,7 +133,7 @@ public class JobTests
     [Fact]
     public void Job7_the_games_save_writes_the_state_file_through_a_temporary_file()
     {
-        using var session = new Session(Session.Pending(Win()));
+        using var session = new Session(Session.Pending(Session.Win()));
         session.Frame();
         Assert.NotNull(session.Saved.Pending);
         SaveManager.Instance.Save();
@@ -151,7 +145,7 @@ public class JobTests
     [Fact]
     public void Job8_one_marker_per_loot_drop_goes_when_emptied_and_comes_back_after_a_reload()
     {
-        using var session = new Session(Session.Pending(Win()));
+        using var session = new Session(Session.Pending(Session.Win()));
         session.Frame();
         session.Frame();
         var drop = Session.Drop("Laundromat Back Door");
@@ -171,7 +165,7 @@ public class JobTests
     [Fact]
     public void Job9_a_loot_drop_gets_one_collection_objective_which_completes_when_emptied()
     {
-        using var session = new Session(Session.Pending(Win()));
+        using var session = new Session(Session.Pending(Session.Win()));
         session.Frame();
         var quest = DeaddropQuest.DeaddropQuests.Single(q => q.Drop == Session.Drop("Laundromat Back Door"));
         Assert.Equal(("Collect your cut", "Benji Coleman left a drop at Laundromat Back Door."), (quest.Title, quest.Description));

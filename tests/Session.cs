@@ -71,6 +71,13 @@ internal sealed class Session : IDisposable
     public static string Seed(Func<string, bool> check) =>
         Enumerable.Range(0, 100000).Select(i => "seed" + i).First(check);
 
+    /// <summary>A won reward of cash, six baggies of Premium meth and a gold watch.</summary>
+    public static PendingReward Win(string dealer = "benji_coleman") => new()
+    {
+        DealerId = dealer, Success = true, Cash = 700, ProductId = "meth", ProductUnits = 6,
+        ProductQuality = 3, PackagingId = "baggie", ValuableId = "goldwatch", MessageVariant = 2,
+    };
+
     public static SaveState Pending(PendingReward reward) =>
         new() { Seed = "fixed", NextEligibleDay = 0, Pending = reward };
 
