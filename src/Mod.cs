@@ -167,7 +167,7 @@ namespace DealersRetaliate
                 var safeguard = EventRules.DrySpellDue(state, settings);
                 if (!EventRules.Attempt(state, settings, day))
                 {
-                    LoggerInstance.Msg($"SCHEDULE: Day {day} daily event roll FAILED (chance {settings.DailyChance:P0}). No event selected today. Dry-spell misses {state.ConsecutiveDailyMisses}/{4}{(EventRules.DrySpellDue(state, settings) ? "; next eligible day's attempt is guaranteed." : ".")}");
+                    LoggerInstance.Msg($"SCHEDULE: Day {day} daily event roll FAILED (chance {settings.DailyChance:P0}). No event selected today. Dry-spell misses {state.ConsecutiveDailyMisses}/{EventRules.DrySpellMissLimit}{(EventRules.DrySpellDue(state, settings) ? "; next eligible day's attempt is guaranteed." : ".")}");
                     return;
                 }
                 // Dealers are sorted by ID in EligibleDealers, so the same seed and day choose the
@@ -195,7 +195,7 @@ namespace DealersRetaliate
             diagnosticDay = day;
             scheduleNotices.Clear();
             if (settings.AutomaticEventIntervalMinutes > 0) return;
-            LoggerInstance.Msg($"SCHEDULE: Current day {day} at {ClockText(minutes)}. Daily roll time {ClockText(EventRules.ScheduledMinute(state.Seed, day))}; base event chance {settings.DailyChance:P0}; next eligible day {state.NextEligibleDay}; dry-spell misses {state.ConsecutiveDailyMisses}/{4}{(EventRules.DrySpellDue(state, settings) ? " (next eligible attempt guaranteed)." : ".")}");
+            LoggerInstance.Msg($"SCHEDULE: Current day {day} at {ClockText(minutes)}. Daily roll time {ClockText(EventRules.ScheduledMinute(state.Seed, day))}; base event chance {settings.DailyChance:P0}; next eligible day {state.NextEligibleDay}; dry-spell misses {state.ConsecutiveDailyMisses}/{EventRules.DrySpellMissLimit}{(EventRules.DrySpellDue(state, settings) ? " (next eligible attempt guaranteed)." : ".")}");
             if (state.Pending is null && day <= state.LastAttemptDay) LoggerInstance.Msg($"SCHEDULE: Day {day} was already checked. No reroll on reload.");
             else if (state.Pending is null && day < state.NextEligibleDay)
                 LoggerInstance.Msg($"SCHEDULE: Day {day} is in cooldown/grace period. No roll before day {state.NextEligibleDay}.");
