@@ -7,9 +7,6 @@ using Il2CppScheduleOne.ItemFramework;
 using Il2CppScheduleOne.Economy;
 using Il2CppScheduleOne.Product;
 using Il2CppScheduleOne.Product.Packaging;
-using PackagingType = Il2CppScheduleOne.Product.Packaging.PackagingDefinition;
-using ProductType = Il2CppScheduleOne.Product.ProductDefinition;
-using ProductInstanceType = Il2CppScheduleOne.Product.ProductItemInstance;
 
 namespace DealersRetaliate;
 
@@ -24,7 +21,7 @@ internal static class LootProducts
     /// </summary>
     private static readonly HashSet<string> reported = new();
 
-    public static ProductType Resolve(string id)
+    public static ProductDefinition Resolve(string id)
     {
         var canonical = LootProductIds.Canonical(id);
         if (!LootProductIds.IsBaseProduct(canonical)) return null;
@@ -33,9 +30,9 @@ internal static class LootProducts
             if (!Registry.ItemExists(canonical)) return null;
             // TryCast yields null for a registry item that is not a product, which HasDrugType
             // then rejects.
-            var product = Registry.GetItem(canonical)?.TryCast<ProductType>();
+            var product = Registry.GetItem(canonical)?.TryCast<ProductDefinition>();
             if (!HasDrugType(product)) return null;
-            var sample = product.GetDefaultInstance(1)?.TryCast<ProductInstanceType>();
+            var sample = product.GetDefaultInstance(1)?.TryCast<ProductItemInstance>();
             // A default instance without an icon counts as incomplete and is rejected.
             return sample is not null && sample.Icon != null ? product : null;
         }
@@ -47,14 +44,14 @@ internal static class LootProducts
         }
     }
 
-    private static bool HasDrugType(ProductType product)
+    private static bool HasDrugType(ProductDefinition product)
         => product != null && product.DrugTypes != null && product.DrugTypes.Count > 0 && product.DrugTypes[0] != null;
 
-    public static ProductInstanceType Create(string id, int units, int quality, string packagingId = "")
+    public static ProductItemInstance Create(string id, int units, int quality, string packagingId = "")
     {
         var product = Resolve(id);
         if (product == null) return null;
-        var instance = product.GetDefaultInstance(units)?.TryCast<ProductInstanceType>();
+        var instance = product.GetDefaultInstance(units)?.TryCast<ProductItemInstance>();
         if (instance == null) return null;
         // Quality outside 0..4 falls back to Standard instead of casting an undefined enum value.
         instance.SetQuality((EQuality)(quality is >= 0 and <= 4 ? quality : (int)EQuality.Standard));
@@ -63,7 +60,7 @@ internal static class LootProducts
             // An empty packaging id means loose units; any other id must be baggie or brick and
             // exist in the registry.
             if (packagingId is not ("baggie" or "brick") || !Registry.ItemExists(packagingId)) return null;
-            var packaging = Registry.GetItem(packagingId)?.TryCast<PackagingType>();
+            var packaging = Registry.GetItem(packagingId)?.TryCast<PackagingDefinition>();
             if (packaging == null || packaging.Quantity != LootPackagingRules.Capacity(packagingId)
                 || product.ValidPackaging == null || !product.ValidPackaging.Any(p => p != null && p.ID == packagingId)) return null;
             instance.SetPackaging(packaging);
@@ -75,7 +72,7 @@ internal static class LootProducts
         return instance.Icon != null ? instance : null;
     }
 
-    public static void Add(List<ProductType> products, string id)
+    public static void Add(List<ProductDefinition> products, string id)
     {
         var product = Resolve(id);
         if (product != null) products.Add(product);
@@ -91,12 +88,12 @@ internal static class LootProducts
             for (var slot = 0; slot < drop.Storage.ItemSlots.Count; slot++)
             {
                 var itemSlot = drop.Storage.ItemSlots[slot];
-                var item = itemSlot.ItemInstance?.TryCast<ProductInstanceType>();
+                var item = itemSlot.ItemInstance?.TryCast<ProductItemInstance>();
                 // Locked slots are left alone so their contents are not replaced.
                 if (item?.Definition == null || itemSlot.IsLocked || itemSlot.IsAddLocked || itemSlot.IsRemovalLocked) continue;
                 var id = item.Definition.ID;
                 if (!LootProductIds.IsBaseProduct(id)) continue;
-                var trusted = HasDrugType(item.Definition.TryCast<ProductType>());
+                var trusted = HasDrugType(item.Definition.TryCast<ProductDefinition>());
                 // A definition with a drug type under its canonical id needs no repair.
                 if (trusted && id == LootProductIds.Canonical(id)) continue;
                 try
@@ -104,7 +101,7 @@ internal static class LootProducts
                     var fixedDefinition = Resolve(id);
                     if (fixedDefinition == null) continue;
                     // Quantity, quality and packaging carry over; only the definition is replaced.
-                    var fixedInstance = new ProductInstanceType(fixedDefinition, item.Quantity, item.Quality, item.AppliedPackaging);
+                    var fixedInstance = new ProductItemInstance(fixedDefinition, item.Quantity, item.Quality, item.AppliedPackaging);
                     // A rebuilt stack above the stack limit is left as it was instead of being
                     // written back.
                     if (fixedInstance.Icon == null || fixedInstance.Quantity > fixedDefinition.StackLimit) continue;
