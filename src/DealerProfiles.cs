@@ -6,7 +6,7 @@ using System.Linq;
 using System.Text.Json.Serialization;
 
 /// <summary>
-/// Dealer personality data per design s3.4. Weights index into
+/// Dealer personality data. Weights index into
 /// Dealers/Categories/Strains/Quality below.
 /// Counts sum to ~100; they are weights, not required to total 100.
 /// </summary>
