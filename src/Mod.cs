@@ -243,10 +243,10 @@ namespace DealersRetaliate
                 reward.Cash = settings.MinCash + EventRules.Pick(seed, day, "cash", settings.MaxCash - settings.MinCash + 1);
             if ((kind >= 0.45 || brick) && ProductManager.InstanceExists)
             {
-                var groups = new List<ProductDefinition>();
-                foreach (var strain in DealerProfiles.Strains) LootProducts.Add(groups, strain);
+                var weed = new List<ProductDefinition>();
+                foreach (var strain in DealerProfiles.Strains) LootProducts.Add(weed, strain);
                 var categories = new Dictionary<string, List<ProductDefinition>>();
-                if (groups.Count > 0) categories.Add("weed", groups);
+                if (weed.Count > 0) categories.Add("weed", weed);
                 foreach (var prefix in new[] { "shroom", "meth", "cocaine" })
                 {
                     var discovered = prefix == "shroom" ? ProductManager.ShroomsDiscovered : prefix == "meth" ? ProductManager.MethDiscovered : ProductManager.CocaineDiscovered;
