@@ -441,11 +441,10 @@ namespace DealersRetaliate
                 DropGuid = dropGuid, QuestGuid = Guid.NewGuid().ToString(), DealerId = dealer.ID,
                 DealerName = dealer.FullName, Location = locationDescription
             });
-            var joined = string.Join(", ", parts);
             Send(dealer, DealerTexts.Success(reward.DealerId, reward.MessageVariant, locationDescription));
             UpdateLootMarkers();
             UpdateLootObjectives();
-            LoggerInstance.Msg($"Retaliation delivered by {dealer.FirstName} to {selected.DeadDropName}: {joined}");
+            LoggerInstance.Msg($"Retaliation delivered by {dealer.FirstName} to {selected.DeadDropName}: {string.Join(", ", parts)}");
         }
 
         private static void Send(Dealer dealer, string text)
